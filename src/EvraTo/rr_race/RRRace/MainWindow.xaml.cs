@@ -41,7 +41,7 @@ namespace RRRace {
         }
 
         private void Bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-            if (e.Cancelled) {
+            if (e.Cancelled || e.Error != null) {
                 status.Content = "Ошибка! Проверьте ссылку!";
             } else {
                 if(clubFound) {
@@ -101,8 +101,9 @@ namespace RRRace {
                 HtmlDocument startlist = getHtmlDoc(dist[0]);
                 var spans = (from x in startlist.DocumentNode.Descendants("span")
                             where x.GetAttributeValue("class","").Equals("page-numbers")
-                            select x).ElementAt(0).Descendants("a");
-                lastpage = Convert.ToInt32(spans.Last().InnerText);
+                            select x).FirstOrDefault()?.Descendants("a");
+                // Стартовый список из одной страницы выводится без нумерации страниц
+                lastpage = spans == null ? 1 : Convert.ToInt32(spans.Last().InnerText);
 
                 for(int i=1; i<=lastpage; i++) {
                     string page_url = dist[0] + "&pageNumber=" + i.ToString();
@@ -201,7 +202,7 @@ namespace RRRace {
 
         // Разбор страниц при нажатии в каком либо из текстовых полей клавиши Enter
         private void url_club_tb_PreviewKeyUp(object sender, KeyEventArgs e) {
-            if (e.Key == Key.Return) {
+            if (e.Key == Key.Return && !bw.IsBusy) {
                 parse_btn.IsEnabled = false;
                 participants = null;
                 source_url = url_tb.Text;
