@@ -57,7 +57,7 @@ namespace RRRace {
         }
 
         private void Bw_ProgressChanged(object sender, ProgressChangedEventArgs e) {
-            pb.Value = (((double)e.ProgressPercentage/(double)lastpage)*100);
+            pb.Value = (((double)e.ProgressPercentage/lastpage)*100);
             status.Content = distance + " " + e.ProgressPercentage.ToString() + " / " + lastpage.ToString() + " страниц";
         }
 
@@ -138,9 +138,8 @@ namespace RRRace {
         private string getNameAndSurname(string innerText) {
             int[] indexes = new int[2];
             int ind = 0;
-            string space = " ";
             for(int i=0; i<innerText.Length && ind < indexes.Length; i++) {
-                if (innerText[i].Equals(space[0])) {
+                if (innerText[i] == ' ') {
                     indexes[ind] = i;
                     ind++;
                 }
@@ -214,7 +213,7 @@ namespace RRRace {
 
         // Копирование распарсенных фамилий и имен в буфер обмена системы для вставки в другие программы
         private void copy_btn_Click(object sender, RoutedEventArgs e) {
-            Clipboard.SetData(DataFormats.Text, (Object)partc_tb.Text);
+            Clipboard.SetData(DataFormats.Text, partc_tb.Text);
         }
     }
 }
