@@ -89,21 +89,21 @@ namespace RRRace {
 
         private void Bw_DoWork(object sender, DoWorkEventArgs e) {
             clubFound = false;
-            List<string[]> start_list;
-            if ((start_list = getDistanceURLs()) == null) {
+            List<string[]> dist_list;
+            if ((dist_list = getDistanceURLs()) == null) {
                 e.Cancel = true;
                 return;
             }
-            foreach (var dist in start_list) {
+            foreach (var dist in dist_list) {
                 participants = participants + dist[1] + ":\n";
                 distance = dist[1];
                 
                 HtmlDocument startlist = getHtmlDoc(dist[0]);
-                var spans = (from x in startlist.DocumentNode.Descendants("span")
+                var page_links = (from x in startlist.DocumentNode.Descendants("span")
                             where x.GetAttributeValue("class","").Equals("page-numbers")
                             select x).FirstOrDefault()?.Descendants("a");
                 // Стартовый список из одной страницы выводится без нумерации страниц
-                lastpage = spans == null ? 1 : Convert.ToInt32(spans.Last().InnerText);
+                lastpage = page_links == null ? 1 : Convert.ToInt32(page_links.Last().InnerText);
 
                 for(int i=1; i<=lastpage; i++) {
                     string page_url = dist[0] + "&pageNumber=" + i.ToString();
@@ -124,8 +124,8 @@ namespace RRRace {
                                            select x).ElementAt(0);
                     // Проверка соответствия названия клуба переданному
                     if (runnerClub.InnerText.Equals(club_str)) {
-                        HtmlNode nameandsurname = row.Descendants("td").ElementAt(0);
-                        string name_and_surname = getNameAndSurname(nameandsurname.InnerText);
+                        HtmlNode runnerName = row.Descendants("td").ElementAt(0);
+                        string name_and_surname = getNameAndSurname(runnerName.InnerText);
 
                         participants = participants + name_and_surname + "\n";
                         clubFound = true;
